@@ -7,6 +7,18 @@ using WorldRenewal.Core;
 
 namespace WorldRenewal
 {
+    // WorldRenewal - периодически восстанавливает дикий мир.
+    //
+    // Сервер отмечает, какие зоны рядом с игроками, запоминает время последнего посещения и возвращает нетронутые
+    // зоны: удаляет их объекты и снимает отметку о генерации, чтобы зона и лут появились заново.
+    //
+    // Правила:
+    // 1) Зона восстанавливается только когда в ней и вокруг неё никого не было долгое время (IdleDays).
+    // 2) Зоны с постройками игроков, надгробиями, полками с предметом и приручёнными существами не трогаются.
+    // 3) Вокруг стартового алтаря (SpawnProtectRadius) и у мест Mine Portal зоны защищены.
+    //
+    // В учёт записывается реальное время (Elralix.Clock.RealClock).
+    // Первый запуск в готовом мире считает все сгенерированные зоны посещёнными сейчас.
     /// <summary>
     /// Server-side driver. The admin channel is polled every frame. Demolition has its own file
     /// poll. Visit tracking, renewal passes and saves run only while Enabled and once the world is
@@ -21,6 +33,7 @@ namespace WorldRenewal
 
         internal static BepInEx.Logging.ManualLogSource Log;
         internal static ConfigEntry<bool> Enabled;
+        // DryRun включён по умолчанию: только сообщения «восстановил бы зону …», объекты не удаляются.
         internal static ConfigEntry<bool> DryRun;
         internal static ConfigEntry<bool> DemolishEnabled;
         internal static ConfigEntry<float> IdleDays;
@@ -93,7 +106,7 @@ namespace WorldRenewal
                 {
                     Started = true;
                     Visits.Load();
-                    NextPass = Time.time + 60f;
+                    NextPass = Time.time + 60f; // первый проход — через минуту: дать миру прогрузиться
                     _nextSave = Time.time + 300f;
                 }
                 // Timers are advanced before their work runs, so a step that throws is not retried

@@ -5,6 +5,7 @@ using WorldRenewal.Core;
 
 namespace WorldRenewal
 {
+    // Учёт посещений. Файл лежит в папке конфигов BepInEx, по одному на мир.
     internal static class Visits
     {
         private static string _path;

@@ -9,6 +9,16 @@ using WorldRenewal.Core;
 
 namespace WorldRenewal
 {
+    // Чтение и восстановление мира. Только сервер.
+    //
+    // Зона считается занятой, если в её секторе есть:
+    //   игрок или надгробие;
+    //   постройка с ненулевым creator — её поставил игрок;
+    //   предметная полка с предметом (s_item != 0);
+    //   приручённое существо (s_tamed).
+    //
+    // Восстановление зоны: удалить все ZDO её сектора, кроме игроков, убрать зону из списка сгенерированных и
+    // снять отметку m_placed с её локации — зона и локация появятся заново при следующей загрузке.
     /// <summary>Работа с миром. Всё здесь только на сервере и только через ZDO/ZoneSystem.</summary>
     internal static class World
     {
@@ -50,6 +60,7 @@ namespace WorldRenewal
             return Generated.Select(z => new ZoneKey(z.x, z.y)).ToList();
         }
 
+        // Отмечает посещёнными зоны в квадрате (2·TouchRadius+1)² вокруг каждого игрока: при радиусе 2 — 25 зон.
         /// <summary>Зона игрока и ближайшие отмечаются посещёнными сейчас.</summary>
         public static void TouchPlayers()
         {
@@ -58,7 +69,7 @@ namespace WorldRenewal
             {
                 // Peers without a character object are skipped.
                 ZDO zdo = peer.m_characterID.IsNone() ? null : ZDOMan.instance.GetZDO(peer.m_characterID);
-                if (zdo == null) continue;
+                if (zdo == null) continue; // игрок отключился или ещё не заспавнен — в этом проходе его нет
                 var z = ZoneSystem.GetZone(zdo.GetPosition());
                 // A negative TouchRadius counts as 0, which marks only the player's own zone.
                 Visits.Book.Touch(new ZoneKey(z.x, z.y), Mathf.Max(0, Plugin.TouchRadius.Value), now);
@@ -104,10 +115,10 @@ namespace WorldRenewal
                 {
                     var pos = ZoneSystem.GetZonePos(new Vector2s((short)z.X, (short)z.Y));
                     // Zones whose centre lies more than 9936 m from the origin are never renewed.
-                    if (new Vector2(pos.x, pos.z).magnitude > 9936f) return true;
-                    if (spawn.HasValue && Utils.DistanceXZ(pos, spawn.Value) < Plugin.SpawnProtectRadius.Value) return true;
+                    if (new Vector2(pos.x, pos.z).magnitude > 9936f) return true; // за краем мира
+                    if (spawn.HasValue && Utils.DistanceXZ(pos, spawn.Value) < Plugin.SpawnProtectRadius.Value) return true; // защита вокруг стартового алтаря
                     // Square test: a radius of 6 shields a 13×13 block of zones around each slot.
-                    if (trialBlocks.Any(t => Mathf.Abs(t.X - z.X) <= t.Radius && Mathf.Abs(t.Y - z.Y) <= t.Radius)) return true;
+                    if (trialBlocks.Any(t => Mathf.Abs(t.X - z.X) <= t.Radius && Mathf.Abs(t.Y - z.Y) <= t.Radius)) return true; // рядом место Mine Portal
                     if (BusyZones.Covers(busy, z)) return true;
                     return biomes != null && !biomes.Contains(WorldGenerator.instance.GetBiome(pos));
                 },
@@ -257,6 +268,7 @@ namespace WorldRenewal
             return kind;
         }
 
+        // Позиция стартового алтаря среди локаций мира.
         private static Vector3? StartTemple()
         {
             // The first StartTemple found wins. With none, spawn protection is off.

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using Elralix.Clock;
 
 namespace WorldRenewal.Core;
 
@@ -51,6 +52,25 @@ public sealed class VisitBook
         // a save.
         Changed |= added > 0;
         return added;
+    }
+
+    /// <summary>
+    /// Carries every entry still on the world clock into the real clock; returns how many were
+    /// converted and marks the book changed when any were, so the next Save rewrites the file.
+    /// </summary>
+    public int ToRealTime(double worldNow, double realNow)
+    {
+        int converted = 0;
+        foreach (ZoneKey zone in _last.Keys.ToList())
+        {
+            if (RealClock.IsWorldTime(_last[zone]))
+            {
+                _last[zone] = RealClock.FromWorld(_last[zone], worldNow, realNow);
+                converted++;
+            }
+        }
+        Changed |= converted > 0;
+        return converted;
     }
 
     public string Serialize()
