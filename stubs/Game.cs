@@ -83,8 +83,8 @@ public sealed class ZDO
 public sealed class ZDOMan
 {
     public static ZDOMan instance;
-    internal static long s_sessionID = 1;
-    public static long GetSessionID() { return s_sessionID; }
+    /// <summary>The server's own session; the peers' clients are 100 and up.</summary>
+    public static long GetSessionID() { return 1; }
 
     private readonly List<ZDO>[] m_objectsBySector = new List<ZDO>[ZoneSystem.Width * ZoneSystem.Width];
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();

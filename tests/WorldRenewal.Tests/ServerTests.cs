@@ -29,6 +29,7 @@ prefab tomb TombStone
 prefab Beech
 player Admin 64 64 7 admin
 player Guest 128 64 8
+peer Lurker admin
 object wall 70 0 70 creator=7 creatorName=Admin
 object chest 60 0 60 creator=7
 object wall 93 0 64 creator=8
@@ -223,6 +224,7 @@ object tomb 576 0 64
                 Assert.Equal(AdminProtocol.Denied, _server.Host.Request("Guest", "renewal", "status").Code);
             });
             Assert.Single(log.Split('\n'), l => l.Contains("отказано Guest"));
+            Assert.Contains("персонаж не в мире", _server.Host.Request("Lurker", "", "").Text);
             Assert.Equal(AdminProtocol.NoModule, _server.Host.Request("Admin", "bounty", "").Code);
         }
     }
