@@ -94,16 +94,17 @@ public sealed class ZDOMan
     {
         var zdo = new ZDO { m_uid = new ZDOID(m_nextId++), m_position = position, m_prefab = prefab };
         m_objectsByID[zdo.m_uid] = zdo;
-        uint sector = ZoneSystem.SectorToIndex(ZoneSystem.GetZone(position)).Sector;
-        if (sector < m_objectsBySector.Length)
-            (m_objectsBySector[sector] ?? (m_objectsBySector[sector] = new List<ZDO>())).Add(zdo);
+        Sector(ZoneSystem.GetZone(position))?.Add(zdo);
         return zdo;
     }
 
-    internal IEnumerable<ZDO> ObjectsIn(Vector2s zone)
+    internal List<ZDO> ObjectsIn(Vector2s zone) { return Sector(zone) ?? new List<ZDO>(); }
+
+    /// <summary>The zone's sector list, made on first use; null outside the sector array.</summary>
+    private List<ZDO> Sector(Vector2s zone)
     {
         uint sector = ZoneSystem.SectorToIndex(zone).Sector;
-        return sector < m_objectsBySector.Length && m_objectsBySector[sector] != null ? m_objectsBySector[sector] : new List<ZDO>();
+        return sector < m_objectsBySector.Length ? m_objectsBySector[sector] ?? (m_objectsBySector[sector] = new List<ZDO>()) : null;
     }
 
     public ZDO GetZDO(ZDOID id) { return m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null; }
@@ -111,7 +112,7 @@ public sealed class ZDOMan
     public void DestroyZDO(ZDO zdo)
     {
         m_objectsByID.Remove(zdo.m_uid);
-        ((List<ZDO>)ObjectsIn(ZoneSystem.GetZone(zdo.m_position))).Remove(zdo);
+        Sector(ZoneSystem.GetZone(zdo.m_position))?.Remove(zdo);
         ZNetScene.instance.m_instances.Remove(zdo);
     }
 }
