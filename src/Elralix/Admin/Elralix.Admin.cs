@@ -139,7 +139,7 @@ namespace Elralix.Admin
             ZPackage answer = new ZPackage();
             // Reply layout: version, the request's id, code, text, in the order the client reads
             // them.
-            answer.Write(1);
+            answer.Write(AdminProtocol.Version);
             answer.Write(id);
             answer.Write(reply.Code);
             answer.Write(AdminProtocol.Truncate(reply.Text));
