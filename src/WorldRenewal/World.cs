@@ -28,7 +28,7 @@ namespace WorldRenewal
         /// <summary>
         /// A Mine Portal slot: the centre zone plus a square of Radius zones on each side.
         /// </summary>
-        private struct TrialBlock { public int X, Y, Radius; }
+        private struct PortalBlock { public int X, Y, Radius; }
         /// <summary>
         /// Prefab hash to Kind, filled on first lookup and kept for the life of the process.
         /// </summary>
@@ -96,7 +96,7 @@ namespace WorldRenewal
 
             var biomes = Plugin.BiomeFilter();
             var spawn = StartTemple();
-            var trialBlocks = MinePortalBlocks();
+            var portalBlocks = MinePortalBlocks();
             var busy = BountyHuntBusy();
             result.BusyZones = busy.Count;
             if (!_reported)
@@ -104,7 +104,7 @@ namespace WorldRenewal
                 _reported = true;
                 Plugin.Log.LogInfo("Обновление мира: стартовый алтарь " + (spawn.HasValue ? spawn.Value.ToString("F0") : "не найден") +
                                    " (защита " + Plugin.SpawnProtectRadius.Value.ToString("0") + " м), " +
-                                   "мест Mine Portal " + trialBlocks.Count + ", биомы " + Plugin.Biomes.Value + ", " +
+                                   "мест Mine Portal " + portalBlocks.Count + ", биомы " + Plugin.Biomes.Value + ", " +
                                    "срок " + Plugin.IdleDays.Value.ToString("0.##") + " дн., " + (Plugin.DryRun.Value ? "пробный режим" : "боевой режим") + ".");
             }
             // The first predicate rules a zone out by position: world edge, spawn radius, Mine
@@ -118,7 +118,7 @@ namespace WorldRenewal
                     if (new Vector2(pos.x, pos.z).magnitude > 9936f) return true; // за краем мира
                     if (spawn.HasValue && Utils.DistanceXZ(pos, spawn.Value) < Plugin.SpawnProtectRadius.Value) return true; // защита вокруг стартового алтаря
                     // Square test: a radius of 6 shields a 13×13 block of zones around each slot.
-                    if (trialBlocks.Any(t => Mathf.Abs(t.X - z.X) <= t.Radius && Mathf.Abs(t.Y - z.Y) <= t.Radius)) return true; // рядом место Mine Portal
+                    if (portalBlocks.Any(p => Mathf.Abs(p.X - z.X) <= p.Radius && Mathf.Abs(p.Y - z.Y) <= p.Radius)) return true; // рядом место Mine Portal
                     if (BusyZones.Covers(busy, z)) return true;
                     return biomes != null && !biomes.Contains(WorldGenerator.instance.GetBiome(pos));
                 },
@@ -295,10 +295,10 @@ namespace WorldRenewal
 
         /// <summary>Зоны из elralix.MinePortal/&lt;мир&gt;.slots.txt (строка из трёх слов, координаты зоны — второе и третье):
         /// каждая защищена вместе с зонами в радиусе 6. Без файла список пуст.</summary>
-        private static List<TrialBlock> MinePortalBlocks()
+        private static List<PortalBlock> MinePortalBlocks()
         {
             var path = Path.Combine(Paths.ConfigPath, "elralix.MinePortal", WorldFileName() + ".slots.txt");
-            var list = new List<TrialBlock>();
+            var list = new List<PortalBlock>();
             if (!File.Exists(path)) return list;
             foreach (var raw in File.ReadAllLines(path))
             {
@@ -306,7 +306,7 @@ namespace WorldRenewal
                 // Only lines of exactly three words with integer coordinates count; all others are
                 // skipped without a message.
                 if (w.Length == 3 && int.TryParse(w[1], out var x) && int.TryParse(w[2], out var y))
-                    list.Add(new TrialBlock { X = x, Y = y, Radius = 6 });
+                    list.Add(new PortalBlock { X = x, Y = y, Radius = 6 });
             }
             return list;
         }
